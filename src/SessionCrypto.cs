@@ -94,6 +94,21 @@ public sealed class SessionCrypto : IDisposable
         finally { CryptographicOperations.ZeroMemory(secret); }
     }
 
+    /// <summary>Criptografa com o próximo contador: [8 bytes contador] [ciphertext] [16 bytes tag].</summary>
+    public byte[] Encrypt(ReadOnlySpan<byte> plain)
+    {
+        var msg = new byte[CtrSize + plain.Length + TagSize];
+        lock (_lock)
+        {
+            ulong ctr = ++_sendCtr;
+            BinaryPrimitives.WriteUInt64BigEndian(msg, ctr);
+            Span<byte> nonce = stackalloc byte[12];
+            Nonce(nonce, _sendDir, ctr);
+            _send.Encrypt(nonce, plain, msg.AsSpan(CtrSize, plain.Length), msg.AsSpan(CtrSize + plain.Length), msg.AsSpan(0, CtrSize));
+        }
+        return msg;
+    }
+
     /// <summary>Descriptografa. Lança se a tag for inválida ou o nonce já foi usado (replay).</summary>
     public byte[] Decrypt(ReadOnlySpan<byte> msg)
     {
