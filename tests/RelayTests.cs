@@ -44,16 +44,14 @@ public sealed class RelayTests
     public async Task ClientCreatesSessionAndTechnicianJoins()
     {
         var (api, session) = await NewSessionAsync();
-        using (api)
-        {
-            Assert.Matches("^[0-9]+$", session.Code);
-            Assert.NotEmpty(session.Token);
-            var join = await api.JoinAsync(session.Code, TechCredential);
-            Assert.NotEmpty(join.Token);
-            Assert.NotEqual(session.Token, join.Token);
-            Assert.Equal(TechName, join.TechName);
-            Assert.InRange(join.ExpiresAt, DateTimeOffset.UtcNow.ToUnixTimeSeconds() + 1, DateTimeOffset.UtcNow.AddMinutes(5).ToUnixTimeSeconds());
-        }
+        using var _ = api;
+        Assert.Matches("^[0-9]+$", session.Code);
+        Assert.NotEmpty(session.Token);
+        var join = await api.JoinAsync(session.Code, TechCredential);
+        Assert.NotEmpty(join.Token);
+        Assert.NotEqual(session.Token, join.Token);
+        Assert.Equal(TechName, join.TechName);
+        Assert.InRange(join.ExpiresAt, DateTimeOffset.UtcNow.ToUnixTimeSeconds() + 1, DateTimeOffset.UtcNow.AddMinutes(5).ToUnixTimeSeconds());
     }
 
     [Fact]
