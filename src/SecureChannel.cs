@@ -1,4 +1,3 @@
-using System.Buffers.Binary;
 using System.IO;
 using System.Net.WebSockets;
 using System.Security.Cryptography;
